@@ -24,7 +24,11 @@ namespace Evrinor
         /// The current user's SID is part of the name, so each user has a separate exit event in
         /// the local session namespace.
         /// </summary>
-        internal static string EventName { get { return "Local\\EVRINOR_PC_EXIT_"+System.Security.Principal.WindowsIdentity.GetCurrent().User.Value; } }
+        internal static string EventName { get { return "Local\\EVRINOR_PC_EXIT_"+UserKey; } }
+        /// <summary>
+        /// The user's SID, or the user's name where the runtime gives no SID (Mono throws).
+        /// </summary>
+        static string UserKey { get { try { return System.Security.Principal.WindowsIdentity.GetCurrent().User.Value; } catch (NotImplementedException) { return Environment.UserName; } } }
         [STAThread] static int Main(string[] args)
         {
             // Errors while writing the crash file are swallowed so the handler itself cannot
@@ -50,7 +54,7 @@ namespace Evrinor
             Application.EnableVisualStyles();Application.SetCompatibleTextRenderingDefault(false);
             if(args.Length>1 && args[0]=="--render-preview"){using(var frm=new MainForm(true)){frm.RenderPreview(args[1]);}return 0;}
             bool created;
-            using(var single=new Mutex(true,"Local\\EVRINOR_PC_"+System.Security.Principal.WindowsIdentity.GetCurrent().User.Value,out created))
+            using(var single=new Mutex(true,"Local\\EVRINOR_PC_"+UserKey,out created))
             {
                 // When another instance for this user already owns the mutex, this one shows a
                 // message and exits with code 0.
