@@ -26,16 +26,18 @@ namespace Windows.Media.Control
     {
         static readonly object gate = new object();
         static Dictionary<string, object> Read() => (Dictionary<string, object>)new JavaScriptSerializer().DeserializeObject(File.ReadAllText(StubFiles.Path("media.json")));
-        public static IEnumerable<string> Apps(Dictionary<string, object> file) => ((object[])file["sessions"]).Cast<Dictionary<string, object>>().Select(s => (string)s["app"]);
+        static IEnumerable<Dictionary<string, object>> Sessions(Dictionary<string, object> file) => ((object[])file["sessions"]).Cast<Dictionary<string, object>>();
+        static Dictionary<string, object> Find(Dictionary<string, object> file, string app) => Sessions(file).First(s => (string)s["app"] == app);
+        public static IEnumerable<string> Apps(Dictionary<string, object> file) => Sessions(file).Select(s => (string)s["app"]);
         public static T Use<T>(Func<Dictionary<string, object>, T> read) { lock (gate) return read(Read()); }
-        public static T Session<T>(string app, Func<Dictionary<string, object>, T> read) => Use(file => read(((object[])file["sessions"]).Cast<Dictionary<string, object>>().First(s => (string)s["app"] == app)));
+        public static T Session<T>(string app, Func<Dictionary<string, object>, T> read) => Use(file => read(Find(file, app)));
         public static bool Enabled(Dictionary<string, object> session, string control) => session.TryGetValue("controls", out var c) && ((object[])c).Contains(control);
         /// <summary>Answers false and changes nothing when the file disables the control.</summary>
         public static bool Change(string app, string control, Action<Dictionary<string, object>> change)
         {
             lock (gate)
             {
-                var file = Read(); var session = ((object[])file["sessions"]).Cast<Dictionary<string, object>>().First(s => (string)s["app"] == app);
+                var file = Read(); var session = Find(file, app);
                 if (!Enabled(session, control)) return false;
                 change(session); File.WriteAllText(StubFiles.Path("media.json"), new JavaScriptSerializer().Serialize(file));
                 return true;
