@@ -239,7 +239,7 @@ internal sealed class MainForm : Form
         finally { ticking = false; }
     }
     /// <summary>
-    /// Rebuilds the player combo only when the ordered list of session ids changes, e.g. "a|b"
+    /// Rebuilds the player combo only when the ordered session ids or the waiting entry change, e.g. "a|b"
     /// against a shown "a|b" returns early. During the rebuild loadingPlayers is set so the
     /// selection handler does not save or refresh, and the previous choice is reselected, falling
     /// back to the Windows entry.
@@ -247,8 +247,8 @@ internal sealed class MainForm : Form
     void RefreshPlayers()
     {
         var old = media.Selected;
-        var identity = string.Join("|", media.Players.Select(p => p.Id));
-        var visible = string.Join("|", players.Items.Cast<PlayerChoice>().Where(p => p.Id != "").Select(p => p.Id));
+        var identity = string.Join("|", media.Players.Select(p => p.Id).Concat(old != "" && !media.Players.Any(p => p.Id == old) ? new[] { old + " · 대기 중" } : new string[0]));
+        var visible = string.Join("|", players.Items.Cast<PlayerChoice>().Where(p => p.Id != "").Select(p => p.Name.EndsWith(" · 대기 중") ? p.Id + " · 대기 중" : p.Id));
         if (identity == visible) return;
         loadingPlayers = true;
         try
