@@ -108,7 +108,7 @@ namespace Evrinor
                     device = await WinAsync.Wait(BluetoothDevice.FromIdAsync(phone.Id), stop, 15000);
                     if (device == null) throw new IOException("Windows Bluetooth 설정에서 휴대폰을 먼저 페어링해 주세요.");
                     var services = await WinAsync.Wait(device.GetRfcommServicesForIdAsync(
-                        RfcommServiceId.FromUuid(Guid.Parse("af446de2-e264-413d-8d69-3831ae03b55d")),
+                        RfcommServiceId.FromUuid(Guid.Parse(Product.ServiceUuid)),
                         BluetoothCacheMode.Uncached), stop, 15000);
                     if (services.Services.Count == 0) throw new IOException("휴대폰 유메로 0.2.18 이상에서 PC 상태 연동을 켜 주세요.");
                     service = services.Services[0];
@@ -128,7 +128,7 @@ namespace Evrinor
                     // Resets the silence clock so SendState's 12000 ms check starts fresh for this
                     // session.
                     lastPhoneAt = clock.ElapsedMilliseconds;
-                    await Send(new { type = "hello", protocol = 1, session = SessionId, version = "0.1.1", pc = Environment.MachineName }, stop);
+                    await Send(new { type = "hello", protocol = Product.Protocol, session = SessionId, version = Product.Version, pc = Environment.MachineName }, stop);
 
                     // Stays false until the phone answers hello; ping and command packets are
                     // ignored until then.
@@ -154,7 +154,7 @@ namespace Evrinor
                             object decoded = Json.Decode(line); Dictionary<string, object> packet = decoded as Dictionary<string, object>;
                             // Every packet must carry protocol 1 and this connection's session,
                             // otherwise the link is dropped.
-                            if (Json.Number(packet, "protocol") != 1 || Json.Text(packet, "session") != SessionId)
+                            if (Json.Number(packet, "protocol") != Product.Protocol || Json.Text(packet, "session") != SessionId)
                                 throw new InvalidDataException("앱 버전 또는 연결 세션을 확인해 주세요.");
                             lastPhoneAt = clock.ElapsedMilliseconds;
                             string kind = Json.Text(packet, "type");
@@ -168,7 +168,7 @@ namespace Evrinor
                             }
                             else if (kind == "ping" && paired)
                             {
-                                await Send(new { type = "pong", protocol = 1, session = SessionId }, stop);
+                                await Send(new { type = "pong", protocol = Product.Protocol, session = SessionId }, stop);
                             }
                             else if (kind == "bye")
                             {
@@ -191,7 +191,7 @@ namespace Evrinor
                                     // Not awaited, so reading continues while the command runs.
                                     ProcessCommand(packet, generationToken, stop);
                                 }
-                                else await Send(new { type = "ack", protocol = 1, session = SessionId,
+                                else await Send(new { type = "ack", protocol = Product.Protocol, session = SessionId,
                                     id = Json.Number(packet, "id"), ok = false, message = "늦어진 입력이나 연속 입력을 취소했습니다." }, stop);
                             }
                         }
@@ -223,7 +223,7 @@ namespace Evrinor
             bool ok = false;
             // After the awaited command, the generation check stops an ack from going out on a
             // newer session.
-            try { ok = await media.Command(Json.Text(packet, "command")); if (generationToken != generation) return; await Send(new { type = "ack", protocol = 1, session = SessionId, id = Json.Number(packet, "id"), ok = ok, message = ok ? "" : "이 플레이어가 해당 조작을 지원하지 않거나 사용 중입니다." }, stop);
+            try { ok = await media.Command(Json.Text(packet, "command")); if (generationToken != generation) return; await Send(new { type = "ack", protocol = Product.Protocol, session = SessionId, id = Json.Number(packet, "id"), ok = ok, message = ok ? "" : "이 플레이어가 해당 조작을 지원하지 않거나 사용 중입니다." }, stop);
               // A refreshed state follows the ack, giving the phone a new sequence number to cite.
               await SendState(await media.Refresh()); }
             catch {}

@@ -93,7 +93,7 @@ namespace Evrinor {
         /// Repeat and Shuffle go out as null when they are unset.
         /// </summary>
         public Dictionary<string, object> Wire(string session, long sequence) {
-            return new Dictionary<string, object> { {"type","state"}, {"protocol",1}, {"session",session}, {"sequence",sequence},
+            return new Dictionary<string, object> { {"type","state"}, {"protocol",Product.Protocol}, {"session",session}, {"sequence",sequence},
                 {"available",Available}, {"source",Source}, {"title",Limit(Title,256)}, {"artist",Limit(Artist,128)}, {"playback",Playback},
                 {"repeat",Repeat}, {"shuffle",Shuffle}, {"canPlay",CanPlay}, {"canPrevious",CanPrevious}, {"canNext",CanNext}, {"canRepeat",CanRepeat},
                 {"canShuffle",CanShuffle}, {"position",Position}, {"duration",Duration} };
@@ -111,7 +111,7 @@ namespace Evrinor {
             var id = Json.Number(packet, "id");
             // A missing id reads as 0 and is always refused, because lastId starts at 0 and only
             // grows.
-            if (Json.Text(packet, "type") != "command" || Json.Number(packet, "protocol") != 1 || Json.Text(packet, "session") != session || id <= lastId) return false;
+            if (Json.Text(packet, "type") != "command" || Json.Number(packet, "protocol") != Product.Protocol || Json.Text(packet, "session") != session || id <= lastId) return false;
             // The id is used up before the command name and rate checks. So if id 5 carries an
             // unknown command or arrives too soon, a later packet with id 5 is still refused.
             lastId = id;

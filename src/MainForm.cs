@@ -37,7 +37,7 @@ internal sealed class MainForm : Form
     /// </summary>
     bool ticking, closing, loadingPlayers, preview;
     /// <summary>
-    /// Last result of Updater.Check; once it holds a version above 0.1.1 the update button installs
+    /// Last result of Updater.Check; once it holds a version above Product.Version the update button installs
     /// instead of checking again.
     /// </summary>
     UpdateRelease? release;
@@ -164,8 +164,8 @@ internal sealed class MainForm : Form
         // Registers the quoted executable path with --tray, or removes the value; any registry
         // failure only shows a hint.
         startup.CheckedChanged += (_, _) => { if (preview) return; try { using var key = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run")!; if (startup.Checked) key.SetValue("EVRINOR-PC", $"\"{Application.ExecutablePath}\" --tray"); else key.DeleteValue("EVRINOR-PC", false); } catch { hint.Text = "시작 프로그램 설정을 저장하지 못했습니다."; } };
-        update = TextLabel(settingsCard, "버전 0.1.1", 18, 60, 315, 25, 9); update.ForeColor = muted;
-        updateButton = Button(settingsCard, "업데이트 확인", 342, 52, 158, 38); updateButton.Click += async (_,_) => { if (release is not null && new Version(release.Version) > new Version("0.1.1")) await InstallUpdate(); else await CheckUpdate(true); };
+        update = TextLabel(settingsCard, "버전 " + Product.Version, 18, 60, 315, 25, 9); update.ForeColor = muted;
+        updateButton = Button(settingsCard, "업데이트 확인", 342, 52, 158, 38); updateButton.Click += async (_,_) => { if (release is not null && new Version(release.Version) > new Version(Product.Version)) await InstallUpdate(); else await CheckUpdate(true); };
         hint = TextLabel(this, "창을 닫아도 오른쪽 아래 알림 영역에서 계속 실행됩니다.", 25, 678, 517, 44, 9); hint.ForeColor = muted;
         var help = Button(this, "설치·연결 안내", 25, 727, 155, 30); help.Click += (_,_) => Updater.OpenSite();
         // Opens the Windows Bluetooth settings page through the shell.
@@ -278,7 +278,7 @@ internal sealed class MainForm : Form
         playButton.Enabled = state.CanPlay; previousButton.Enabled = state.CanPrevious; nextButton.Enabled = state.CanNext; repeatButton.Enabled = state.CanRepeat; shuffleButton.Enabled = state.CanShuffle;
     }
     /// <summary>
-    /// Fetches the latest release and compares it with 0.1.1 using Version; the manual flag decides
+    /// Fetches the latest release and compares it with Product.Version using Version; the manual flag decides
     /// whether results also go to the hint line. The button stays disabled for the duration so
     /// checks cannot overlap.
     /// </summary>
@@ -288,10 +288,10 @@ internal sealed class MainForm : Form
         try
         {
             release = await Updater.Check();
-            if (new Version(release.Version) > new Version("0.1.1")) { update.Text = "새 버전 " + release.Version + " 사용 가능"; updateButton.Text = "업데이트 설치"; }
-            else { update.Text = "최신 버전 · 0.1.1"; if (manual) hint.Text = "현재 최신 버전을 사용하고 있습니다."; }
+            if (new Version(release.Version) > new Version(Product.Version)) { update.Text = "새 버전 " + release.Version + " 사용 가능"; updateButton.Text = "업데이트 설치"; }
+            else { update.Text = "최신 버전 · " + Product.Version; if (manual) hint.Text = "현재 최신 버전을 사용하고 있습니다."; }
         }
-        catch { update.Text = "버전 0.1.1 · 업데이트 확인 대기"; if (manual) hint.Text = "업데이트 서버에 연결하지 못했습니다. 잠시 뒤 다시 확인해 주세요."; }
+        catch { update.Text = "버전 " + Product.Version + " · 업데이트 확인 대기"; if (manual) hint.Text = "업데이트 서버에 연결하지 못했습니다. 잠시 뒤 다시 확인해 주세요."; }
         finally { updateButton.Enabled = true; }
     }
     /// <summary>

@@ -43,7 +43,7 @@ namespace Evrinor
                     // process exit with code 1.
                     var c=new MediaController();var state=c.Refresh().GetAwaiter().GetResult();
                     var phones=BluetoothLink.Phones().GetAwaiter().GetResult();
-                    var json=Json.Encode(new{version="0.1.1",mediaSessions=c.Players.Count,mediaAvailable=state.Available,pairedDevices=phones.Count,windows=Environment.OSVersion.VersionString});
+                    var json=Json.Encode(new{version=Product.Version,mediaSessions=c.Players.Count,mediaAvailable=state.Available,pairedDevices=phones.Count,windows=Environment.OSVersion.VersionString});
                     // The JSON is written only when a path follows the flag, but the exit code is
                     // 0 either way.
                     if(args.Length>1)File.WriteAllText(args[1],json);return 0;

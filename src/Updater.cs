@@ -32,4 +32,4 @@ var stream=await r.Content.ReadAsStreamAsync();using(stream)using(var output=Fil
 // The match is an exact string compare against the lowercase form Parse requires. The finally
 // removes the .part file on any failure; after a successful Move it no longer exists.
 if(Integrity.Sha256(partial)!=release.Sha256)throw new InvalidDataException("다운로드 파일 검증에 실패했습니다.");if(File.Exists(final))File.Delete(final);File.Move(partial,final);return final;}finally{if(File.Exists(partial))File.Delete(partial);}}
-public static void OpenSite(){Process.Start(new ProcessStartInfo("https://updates.example"){UseShellExecute=true});}}}
+public static void OpenSite(){Process.Start(new ProcessStartInfo(PublicSite){UseShellExecute=true});}}}
