@@ -73,10 +73,10 @@ namespace Evrinor
 
         public static async Task<List<PhoneChoice>> Phones()
         {
-            Windows.Devices.Enumeration.DeviceInformationCollection devices = await WinAsync.Wait(Windows.Devices.Enumeration.DeviceInformation.FindAllAsync(
-                Windows.Devices.Bluetooth.BluetoothDevice.GetDeviceSelectorFromPairingState(true)));
+            DeviceInformationCollection devices = await WinAsync.Wait(DeviceInformation.FindAllAsync(
+                BluetoothDevice.GetDeviceSelectorFromPairingState(true)));
             List<PhoneChoice> result = new List<PhoneChoice>();
-            foreach (Windows.Devices.Enumeration.DeviceInformation info in devices)
+            foreach (DeviceInformation info in devices)
                 result.Add(new PhoneChoice { Id = info.Id, Name = info.Name });
             return result;
         }
@@ -88,8 +88,7 @@ namespace Evrinor
             Disconnect(false);
             PhoneName = phone.Name;
             cancel = new CancellationTokenSource();
-            int attemptGeneration = ++generation;
-            Run(phone, attemptGeneration, cancel.Token);
+            Run(phone, ++generation, cancel.Token);
         }
 
         async void Run(PhoneChoice phone, int generationToken, CancellationToken stop)
@@ -151,7 +150,7 @@ namespace Evrinor
                             // The decoder is set to throw on invalid UTF-8, which drops the link
                             // with the generic status.
                             string line = new UTF8Encoding(false, true).GetString(lineBytes.ToArray()); lineBytes.Clear();
-                            object decoded = Json.Decode(line); Dictionary<string, object> packet = decoded as Dictionary<string, object>;
+                            Dictionary<string, object> packet = Json.Decode(line);
                             // Every packet must carry protocol 1 and this connection's session,
                             // otherwise the link is dropped.
                             if (Json.Number(packet, "protocol") != Product.Protocol || Json.Text(packet, "session") != SessionId)
@@ -248,7 +247,7 @@ namespace Evrinor
             if (writer == null) return; if (!await sendGate.WaitAsync(0)) return;
             // The writer is read again inside the gate because Disconnect may have cleared it; the
             // newline ends the frame.
-            try { DataWriter target = writer; if (target == null) return; target.WriteBytes(Encoding.UTF8.GetBytes(Json.Encode(packet) + "\n")); await WinAsync.Wait<uint>(target.StoreAsync(), stop, 2500); }
+            try { DataWriter target = writer; if (target == null) return; target.WriteBytes(Encoding.UTF8.GetBytes(Json.Encode(packet) + "\n")); await WinAsync.Wait(target.StoreAsync(), stop, 2500); }
             finally { sendGate.Release(); }
         }
 

@@ -10,8 +10,10 @@
  */
 using System;
 using System.Drawing;
+using System.Diagnostics;
 using System.Drawing.Imaging;
 using System.Linq;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using Microsoft.Win32;
 
@@ -169,7 +171,7 @@ internal sealed class MainForm : Form
         hint = TextLabel(this, "창을 닫아도 오른쪽 아래 알림 영역에서 계속 실행됩니다.", 25, 678, 517, 44, 9); hint.ForeColor = muted;
         var help = Button(this, "설치·연결 안내", 25, 727, 155, 30); help.Click += (_,_) => Updater.OpenSite();
         // Opens the Windows Bluetooth settings page through the shell.
-        var bt = Button(this, "Bluetooth 설정", 191, 727, 155, 30); bt.Click += (_,_) => System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("ms-settings:bluetooth") { UseShellExecute = true });
+        var bt = Button(this, "Bluetooth 설정", 191, 727, 155, 30); bt.Click += (_,_) => Process.Start(new ProcessStartInfo("ms-settings:bluetooth") { UseShellExecute = true });
         var quit = Button(this, "유메로 종료", 389, 727, 155, 30); quit.Click += (_,_) => Exit();
     }
     void BuildTray()
@@ -191,7 +193,7 @@ internal sealed class MainForm : Form
     /// Fills the phone list from BluetoothLink.Phones, reselecting the saved device by id,
     /// otherwise the first entry; an empty list or a failure only sets the hint.
     /// </summary>
-    async System.Threading.Tasks.Task LoadPhones()
+    async Task LoadPhones()
     {
         try
         {
@@ -214,7 +216,7 @@ internal sealed class MainForm : Form
     /// Sends a named command to the media controller, shows a hint on a false result, and refreshes
     /// at once so the labels reflect the change without waiting for the timer.
     /// </summary>
-    async System.Threading.Tasks.Task Command(string command)
+    async Task Command(string command)
     {
         var ok = await media.Command(command); if (!ok) hint.Text = "선택한 플레이어에서 해당 조작을 지원하지 않거나 사용 중입니다.";
         await Tick();
@@ -224,7 +226,7 @@ internal sealed class MainForm : Form
     /// made while another is running or after Exit returns at once; any exception is dropped and
     /// the next tick tries again.
     /// </summary>
-    async System.Threading.Tasks.Task Tick()
+    async Task Tick()
     {
         if (ticking || closing) return;
         ticking = true;
@@ -282,7 +284,7 @@ internal sealed class MainForm : Form
     /// whether results also go to the hint line. The button stays disabled for the duration so
     /// checks cannot overlap.
     /// </summary>
-    async System.Threading.Tasks.Task CheckUpdate(bool manual)
+    async Task CheckUpdate(bool manual)
     {
         updateButton.Enabled = false;
         try
@@ -299,11 +301,11 @@ internal sealed class MainForm : Form
     /// through the shell and exits so the running executable can be replaced; errors show their
     /// message and re-enable the button.
     /// </summary>
-    async System.Threading.Tasks.Task InstallUpdate()
+    async Task InstallUpdate()
     {
         if (MessageBox.Show(this, "유메로 " + release.Version + " 설치 파일을 받아 업데이트하겠습니까?\n\n" + release.Notes, "유메로 업데이트", MessageBoxButtons.YesNo, MessageBoxIcon.Asterisk) != DialogResult.Yes) return;
         updateButton.Enabled = false;
-        try { update.Text = "업데이트 파일 다운로드·검증 중…"; var path = await Updater.Download(release); var start = new System.Diagnostics.ProcessStartInfo(path, "--update") { UseShellExecute = true }; System.Diagnostics.Process.Start(start); Exit(); }
+        try { update.Text = "업데이트 파일 다운로드·검증 중…"; var path = await Updater.Download(release); var start = new ProcessStartInfo(path, "--update") { UseShellExecute = true }; Process.Start(start); Exit(); }
         catch (Exception ex) { hint.Text = ex.Message; updateButton.Enabled = true; }
     }
     /// <summary>

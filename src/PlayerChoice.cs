@@ -77,7 +77,7 @@ namespace Evrinor
                 var c=info.Controls;
                 // A limit of 4000 is passed to WinAsync.Wait so a player that is slow to report
                 // metadata cannot hold the gate indefinitely.
-                var props=await WinAsync.Wait(s.TryGetMediaPropertiesAsync(),System.Threading.CancellationToken.None,4000);
+                var props=await WinAsync.Wait(s.TryGetMediaPropertiesAsync(),CancellationToken.None,4000);
                 var timeline=s.GetTimelineProperties();
                 // Repeat and Shuffle stay null when the player does not expose them. CanPlay
                 // accepts either a toggle or the one action that fits the current status. Duration
@@ -112,17 +112,17 @@ namespace Evrinor
                 switch(name)
                 {
                     case "previous":
-                        return c.IsPreviousEnabled&&await WinAsync.Wait(s.TrySkipPreviousAsync(),System.Threading.CancellationToken.None,2500);
+                        return c.IsPreviousEnabled&&await WinAsync.Wait(s.TrySkipPreviousAsync(),CancellationToken.None,2500);
                     case "next":
-                        return c.IsNextEnabled&&await WinAsync.Wait(s.TrySkipNextAsync(),System.Threading.CancellationToken.None,2500);
+                        return c.IsNextEnabled&&await WinAsync.Wait(s.TrySkipNextAsync(),CancellationToken.None,2500);
                     case "playPause":
-                        if(c.IsPlayPauseToggleEnabled)return await WinAsync.Wait(s.TryTogglePlayPauseAsync(),System.Threading.CancellationToken.None,2500);
+                        if(c.IsPlayPauseToggleEnabled)return await WinAsync.Wait(s.TryTogglePlayPauseAsync(),CancellationToken.None,2500);
                         // Without a toggle, the current status picks pause or play, and each
                         // requires its own control to be enabled.
-                        if(info.PlaybackStatus==GlobalSystemMediaTransportControlsSessionPlaybackStatus.Playing)return c.IsPauseEnabled&&await WinAsync.Wait(s.TryPauseAsync(),System.Threading.CancellationToken.None,2500);
-                        return c.IsPlayEnabled&&await WinAsync.Wait(s.TryPlayAsync(),System.Threading.CancellationToken.None,2500);
+                        if(info.PlaybackStatus==GlobalSystemMediaTransportControlsSessionPlaybackStatus.Playing)return c.IsPauseEnabled&&await WinAsync.Wait(s.TryPauseAsync(),CancellationToken.None,2500);
+                        return c.IsPlayEnabled&&await WinAsync.Wait(s.TryPlayAsync(),CancellationToken.None,2500);
                     case "shuffle":
-                        return c.IsShuffleEnabled&&info.IsShuffleActive!=null&&await WinAsync.Wait(s.TryChangeShuffleActiveAsync(!info.IsShuffleActive.Value),System.Threading.CancellationToken.None,2500);
+                        return c.IsShuffleEnabled&&info.IsShuffleActive!=null&&await WinAsync.Wait(s.TryChangeShuffleActiveAsync(!info.IsShuffleActive.Value),CancellationToken.None,2500);
                     case "repeat":
                         if(!c.IsRepeatEnabled||info.AutoRepeatMode==null)return false;
                         var modes=new[]{Windows.Media.MediaPlaybackAutoRepeatMode.None,Windows.Media.MediaPlaybackAutoRepeatMode.List,Windows.Media.MediaPlaybackAutoRepeatMode.Track};
@@ -130,7 +130,7 @@ namespace Evrinor
                         // (2+1+3)%3 = 0 gives None; a mode outside the array gives -1, which also
                         // leads to None.
                         var next=modes[(Array.IndexOf(modes,info.AutoRepeatMode.Value)+1+modes.Length)%modes.Length];
-                        return await WinAsync.Wait(s.TryChangeAutoRepeatModeAsync(next),System.Threading.CancellationToken.None,2500);
+                        return await WinAsync.Wait(s.TryChangeAutoRepeatModeAsync(next),CancellationToken.None,2500);
                     default:return false;
                 }
             }catch{return false;}

@@ -18,7 +18,7 @@ namespace Evrinor
 {
     static class Program
     {
-        [System.Runtime.InteropServices.DllImport("user32.dll", EntryPoint="SetProcessDPIAware")]
+        [DllImport("user32.dll", EntryPoint="SetProcessDPIAware")]
         static extern bool SetProcessDPIAware();
         /// <summary>
         /// The current user's SID is part of the name, so each user has a separate exit event in
@@ -65,7 +65,7 @@ namespace Evrinor
                     // The callback runs on a thread-pool thread, so it marshals Exit onto the UI
                     // thread. It fires only once, and errors such as a form that is already gone
                     // are ignored.
-                    var wait=ThreadPool.RegisterWaitForSingleObject(exitEvent,new WaitOrTimerCallback((s,timeout)=>{try{form.BeginInvoke((Action)form.Exit);}catch{}}),null,-1,true);
+                    var wait=ThreadPool.RegisterWaitForSingleObject(exitEvent,(s,timeout)=>{try{form.BeginInvoke((Action)form.Exit);}catch{}},null,-1,true);
                     // The form still has to be shown once so it gets its handle, and it is hidden
                     // only after that.
                     if(args.Length>0 && args[0]=="--tray")form.Shown+=(s,e)=>form.Hide();

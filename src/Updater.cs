@@ -23,12 +23,12 @@ public const string PublicSite="https://updates.example",Latest=PublicSite+"/rel
 /// EnsureSuccessStatusCode and throws.
 /// </summary>
 static HttpClient Client(){ServicePointManager.SecurityProtocol=SecurityProtocolType.Tls12;var c=new HttpClient(new HttpClientHandler{AllowAutoRedirect=false});c.Timeout=TimeSpan.FromSeconds(30);return c;}
-public static async Task<UpdateRelease> Check(){using(var c=Client()){var r=await c.GetAsync(Latest);r.EnsureSuccessStatusCode();var s=await r.Content.ReadAsStringAsync();return UpdateRelease.Parse(s);}}
+public static async Task<UpdateRelease> Check(){using(var c=Client()){var r=await c.GetAsync(Latest);r.EnsureSuccessStatusCode();return UpdateRelease.Parse(await r.Content.ReadAsStringAsync());}}
 public static async Task<string> Download(UpdateRelease release){var dir=Path.Combine(Product.DataDirectory,"updates");Directory.CreateDirectory(dir);var final=Path.Combine(dir,"EVRINOR-PC-Setup-"+release.Version+".exe");var partial=final+".part";try{using(var c=Client())using(var r=await c.GetAsync(release.Url,HttpCompletionOption.ResponseHeadersRead))
 {r.EnsureSuccessStatusCode();if(r.Content.Headers.ContentLength!=null&&r.Content.Headers.ContentLength!=release.Bytes)throw new InvalidDataException("파일 크기가 맞지 않습니다.");
 // With Bytes of 2048, reading a 2049th byte throws before it is written, and a body ending at 2000
 // bytes fails the final total check.
-var stream=await r.Content.ReadAsStreamAsync();using(stream)using(var output=File.Create(partial)){var buffer=new byte[32768];long total=0;int read;while((read=await stream.ReadAsync(buffer,0,buffer.Length))>0){total+=read;if(total>release.Bytes)throw new InvalidDataException("파일이 예상보다 큽니다.");await output.WriteAsync(buffer,0,read);}if(total!=release.Bytes)throw new InvalidDataException("다운로드가 완료되지 않았습니다.");}}
+using(var stream=await r.Content.ReadAsStreamAsync())using(var output=File.Create(partial)){var buffer=new byte[32768];long total=0;int read;while((read=await stream.ReadAsync(buffer,0,buffer.Length))>0){total+=read;if(total>release.Bytes)throw new InvalidDataException("파일이 예상보다 큽니다.");await output.WriteAsync(buffer,0,read);}if(total!=release.Bytes)throw new InvalidDataException("다운로드가 완료되지 않았습니다.");}}
 // The match is an exact string compare against the lowercase form Parse requires. The finally
 // removes the .part file on any failure; after a successful Move it no longer exists.
 if(Integrity.Sha256(partial)!=release.Sha256)throw new InvalidDataException("다운로드 파일 검증에 실패했습니다.");if(File.Exists(final))File.Delete(final);File.Move(partial,final);return final;}finally{if(File.Exists(partial))File.Delete(partial);}}
