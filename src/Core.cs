@@ -18,7 +18,6 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
-using Windows.Storage;
 using Windows.Foundation;
 namespace Evrinor {
     internal static class Product {

@@ -9,13 +9,9 @@
 using System;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Windows.Forms;
 using System.Collections.Generic;
 using System.Linq;
-using Windows.Devices.Bluetooth;
-using Windows.Devices.Bluetooth.Rfcomm;
 using Windows.Media.Control;
-using Windows.Storage.Streams;
 
 namespace Evrinor
 {

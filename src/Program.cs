@@ -8,12 +8,7 @@ using System;
 using System.Threading;
 using System.Windows.Forms;
 using System.IO;
-using System.Linq;
 using System.Runtime.InteropServices;
-using Windows.Devices.Bluetooth;
-using Windows.Devices.Bluetooth.Rfcomm;
-using Windows.Media.Control;
-using Windows.Storage.Streams;
 namespace Evrinor
 {
     static class Program
