@@ -9,8 +9,8 @@
  * capture a still image.
  */
 using System;
-using System.Drawing;
 using System.Diagnostics;
+using System.Drawing;
 using System.Drawing.Imaging;
 using System.Linq;
 using System.Threading.Tasks;
@@ -249,7 +249,8 @@ internal sealed class MainForm : Form
     void RefreshPlayers()
     {
         var old = media.Selected;
-        var identity = string.Join("|", media.Players.Select(p => p.Id).Concat(old != "" && !media.Players.Any(p => p.Id == old) ? new[] { old + " · 대기 중" } : new string[0]));
+        var waiting = old != "" && !media.Players.Any(p => p.Id == old);
+        var identity = string.Join("|", media.Players.Select(p => p.Id).Concat(waiting ? new[] { old + " · 대기 중" } : new string[0]));
         var visible = string.Join("|", players.Items.Cast<PlayerChoice>().Where(p => p.Id != "").Select(p => p.Name.EndsWith(" · 대기 중") ? p.Id + " · 대기 중" : p.Id));
         if (identity == visible) return;
         loadingPlayers = true;
@@ -260,7 +261,7 @@ internal sealed class MainForm : Form
             foreach (var item in media.Players) players.Items.Add(item);
             // A saved player with no live session is kept as a waiting entry so the user's choice
             // is not lost while that app is closed.
-            if (old != "" && !media.Players.Any(p => p.Id == old)) players.Items.Add(new PlayerChoice { Id = old, Name = MediaController.Friendly(old) + " · 대기 중" });
+            if (waiting) players.Items.Add(new PlayerChoice { Id = old, Name = MediaController.Friendly(old) + " · 대기 중" });
             players.SelectedItem = players.Items.Cast<PlayerChoice>().FirstOrDefault(p => p.Id == old) ?? players.Items[0];
         }
         finally { loadingPlayers = false; }
